@@ -205,13 +205,13 @@ namespace Rac1Launcher
 					var commit = GitHub.DevCommit();
 					DevCommit = commit;
 					label = "dev " + Short(commit);
-					url = "https://github.com/SybeRel/rac1-native-game/archive/" + commit + ".zip";
+					url = GitHub.Page + "/archive/" + commit + ".zip";
 					set = new[] { "describe " + Short(commit), "commit " + commit, "branch dev" };
 				} else {
 					var release = Latest ?? GitHub.Latest();
 					Latest = release;
 					label = release.Tag;
-					url = "https://github.com/SybeRel/rac1-native-game/archive/refs/tags/" + release.Tag + ".zip";
+					url = GitHub.Page + "/archive/refs/tags/" + release.Tag + ".zip";
 					// A release has no commit or branch, so these two keys are written with empty
 					// values.
 					set = new[] { "describe " + release.Tag, "commit ", "branch " };

@@ -8,13 +8,19 @@ using System.Threading;
 namespace Rac1Launcher {
   static class GitHub {
     public const string Repo = "SybeRel/rac1-native-game";
-    public const string Api  = "https://api.github.com/repos/" + Repo;
-    public const string Page = "https://github.com/" + Repo;
+    public static string Api  { get { return Address("https://api.github.com") + "/repos/" + Repo; } }
+    public static string Page { get { return Address("https://github.com") + "/" + Repo; } }
     public const string DevBranch = "dev";
 
     static GitHub() {
       // .NET 4.8 on 7 offers TLS 1.0 alone until someone says otherwise.
       ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
+    }
+
+    // A non-empty RAC1_GITHUB (scheme, host and port) stands in for GitHub's own address.
+    static string Address(string github) {
+      string fromEnv = Environment.GetEnvironmentVariable("RAC1_GITHUB");
+      return string.IsNullOrEmpty(fromEnv) ? github : fromEnv.TrimEnd('/');
     }
 
     static HttpWebRequest Request(string url) {
