@@ -220,8 +220,11 @@ def setup(args):
     with open(os.path.join(ROOT, "src", "rac1-native.sh"), "rb") as source, open(EXE, "wb") as exe:
         exe.write(source.read())
     os.chmod(EXE, 0o755)
-    for data in [p for p in candidates(iso) if judge(p)[0] == "data"]:
-        folder = os.path.join(DATA_DIR, judge(data)[3])
+    for data in candidates(iso):
+        role, _, _, code = judge(data)
+        if role != "data":
+            continue
+        folder = os.path.join(DATA_DIR, code)
         os.makedirs(folder, exist_ok=True)
         with open(os.path.join(folder, "source.txt"), "w", encoding="utf-8") as f:
             f.write(data + "\n")
