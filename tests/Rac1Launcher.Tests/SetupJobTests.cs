@@ -89,7 +89,7 @@ namespace Rac1Launcher.Tests {
 
       string wrong = Iso("other.iso", "SLUS_123.45");
       Assert.False(Setup(wrong));
-      Assert.Equal(wrong + " is not the game's disc: not a Ratchet & Clank disc (SLUS-12345).\n" +
+      Assert.Equal(wrong + " is not the game's disc: not a disc of the game (SLUS-12345).\n" +
                    "The setup needs the North American (SCUS-97199) or the European (SCES-50916) disc.", ctl.Failure);
 
       Assert.True(Setup(Iso("rac1.iso", "SCES_509.16")), ctl.Failure);
@@ -150,7 +150,7 @@ namespace Rac1Launcher.Tests {
       List<DiscEntry> discs = ctl.Discs();
       Assert.Equal(new[] { "game", "data" }, discs.Select(d => d.Role));
       Assert.Equal(game, discs[0].Path);
-      Assert.Equal("Ratchet & Clank (Japan, SCPS-15037)", discs[1].What);
+      Assert.Equal("the game's disc (Japan, SCPS-15037)", discs[1].What);
       Assert.Single(File.ReadAllLines(ctl.Game.P("assets", "iso", "more-discs.txt")), l => l == japan);
 
       using (Runner r = new Runner()) {

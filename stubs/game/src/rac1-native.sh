@@ -1,7 +1,7 @@
 #!/bin/sh
-# Stand-in for the game, rac1-native: the setup copies it to build/rac1-native.exe. It says which
+# Stand-in for the game: the setup copies it to build/rac1-native.exe. It says which
 # renderer it runs with, takes --debug-tools, and ends with RAC1_GAME_EXIT's code (0 when unset).
-echo "rac1-native starting in $(pwd)"
+echo "The game starts in $(pwd)"
 for arg in "$@"; do
   [ "$arg" = "--debug-tools" ] && echo "Debug tools: on (the debug menu and overlays)"
 done
@@ -11,4 +11,4 @@ if [ -n "${RAC1_GAME_EXIT:-}" ] && [ "$RAC1_GAME_EXIT" != 0 ]; then
 fi
 echo "[renderer] the OpenGL renderer, as this driver has no Vulkan."
 sleep "${RAC1_GAME_SECONDS:-1}"
-echo "rac1-native closed"
+echo "The game closed"

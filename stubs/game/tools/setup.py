@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for the game's own setup (tools/setup.py of rac1-native), in plain form.
+"""Stand-in for the game's own setup (its tools/setup.py), in plain form.
 
 It does what the launcher asks of the real setup on its input: judges disc images by the product
 code in them, checks and records the one used, "builds" the game (build/rac1-native.exe, a
@@ -27,9 +27,9 @@ SUBTITLES = os.path.join(ROOT, "assets", "movie-subtitles")
 LANGUAGES = ["en", "fr", "de", "es", "it"]
 MOVIES = ["intro", "veldin", "novalis", "ending"]
 DISCS = {
-    "SCUS-97199": ("game", "Ratchet & Clank (North America, SCUS-97199)", "the game's disc"),
-    "SCES-50916": ("game", "Ratchet & Clank (Europe, SCES-50916)", "the game's disc"),
-    "SCPS-15037": ("data", "Ratchet & Clank (Japan, SCPS-15037)", "adds its Japanese voices"),
+    "SCUS-97199": ("game", "the game's disc (North America, SCUS-97199)", "the game's disc"),
+    "SCES-50916": ("game", "the game's disc (Europe, SCES-50916)", "the game's disc"),
+    "SCPS-15037": ("data", "the game's disc (Japan, SCPS-15037)", "adds its Japanese voices"),
 }
 
 
@@ -41,7 +41,7 @@ def error(text, *more):
 
 
 def product_code(path):
-    """The PlayStation 2 product code that the image's SYSTEM.CNF names, e.g. SCUS-97199."""
+    """The product code that the image's SYSTEM.CNF names, e.g. SCUS-97199."""
     pattern = re.compile(rb"cdrom0:\\?\\?([A-Z]{4})_(\d{3})\.(\d{2})")
     with open(path, "rb") as f:
         tail = b""
@@ -64,7 +64,7 @@ def judge(path):
     if code in DISCS:
         role, what, why = DISCS[code]
         return (role, what, why, code)
-    return ("unused", os.path.basename(path), "not a Ratchet & Clank disc" + (" (%s)" % code if code else ""), code)
+    return ("unused", os.path.basename(path), "not a disc of the game" + (" (%s)" % code if code else ""), code)
 
 
 def recorded_iso():
@@ -195,7 +195,7 @@ def setup(args):
         update(args.channel)
     iso = args.iso or recorded_iso() or next((p for p in candidates(None) if judge(p)[0] == "game"), None)
     if not iso:
-        return error("No disc image: choose your Ratchet & Clank disc image (.iso).")
+        return error("No disc image: choose your disc image of the game (.iso).")
     steps = 4 + (1 if args.movie_subtitles else 0)
     print("@step 1 %d Checking the disc image" % steps)
     role, what, why, code = judge(iso)

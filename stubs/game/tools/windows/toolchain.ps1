@@ -1,5 +1,5 @@
-# Stand-in for the game's toolchain bootstrap (tools/windows/toolchain.ps1 of rac1-native), run by
-# PowerShell. The real one downloads MSYS2's clang64 toolchain; this one makes its python.exe, which
+# Stand-in for the game's toolchain bootstrap (its tools/windows/toolchain.ps1), run by PowerShell.
+# The real one downloads MSYS2's clang64 toolchain; this one makes its python.exe, which
 # runs this machine's python3.
 $ErrorActionPreference = 'Stop'
 $root = Split-Path -Parent (Split-Path -Parent $PSScriptRoot)
