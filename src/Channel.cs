@@ -40,7 +40,7 @@ namespace Rac1Launcher {
         int i = lines.FindIndex(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)
                                        .FirstOrDefault() == "update_channel");
         if (i >= 0) lines[i] = wanted; else lines.Add(wanted);
-        Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath)));
         File.WriteAllText(FilePath, string.Join("\n", lines) + "\n",
                           new System.Text.UTF8Encoding(false));
       }
