@@ -394,12 +394,14 @@ namespace Rac1Launcher
             // Re-read each time because the channel is shared with the game's own option and can
             // change outside this window.
             cmbChannel.SelectedIndex = Channel.Development ? 1 : 0;
-            // The main button stays off while a task runs, even when a state arrives.
-            btnMain.Enabled = runner == null;
+            // The main button stays off while a task runs or the game plays, even when a state
+            // arrives.
+            bool playing = gameProc != null && !gameProc.HasExited;
+            btnMain.Enabled = runner == null && !playing;
             var (head, detail, button) = ctl.Describe(st, due);
             lblStatus.Text = head;
             lblDetail.Text = detail;
-            btnMain.Text = button;
+            if (!playing) btnMain.Text = button;
             ShowUpdate();
         }
 
