@@ -19,6 +19,7 @@ namespace Rac1Launcher
 
         private GameState state;
         private Runner runner;
+        private Runner removal;          // a data disc removal's, while it runs
         private CancellationTokenSource cancel;
         private Process gameProc;
         private bool launcherDeclined;   // the launcher update was said no to this session
@@ -802,13 +803,14 @@ namespace Rac1Launcher
 
         private void OnClosing(object sender, FormClosingEventArgs e)
         {
-            // Without a task running, the form closes without asking.
-            if (runner == null) return;
-            if (!Yes("The setup is still running. Stop it and close? It continues from where it stopped next time.",
+            // Without a task or a data disc removal running, the form closes without asking.
+            if (runner == null && removal == null) return;
+            if (!Yes(runner != null ? "The setup is still running. Stop it and close? It continues from where it stopped next time."
+                    : "A data disc is still being removed. Stop it and close?",
                     "Close", MessageBoxIcon.Warning)) { e.Cancel = true; return; }
             // The form still closes; the work is told to stop, and the next run continues from
             // there.
-            cancel?.Cancel(); runner?.Cancel();
+            cancel?.Cancel(); runner?.Cancel(); removal?.Cancel();
         }
 
         // the view
@@ -932,10 +934,13 @@ namespace Rac1Launcher
                     + " and the setup no longer takes it, until it is added again here.", "Disc images")) return;
             foreach (Control c in busyDisabled) c.Enabled = false;
             ctl.BeginTask("Removing a data disc");
-            // The removal runs off the UI thread with its own runner, and the busy buttons stay
-            // off until it ends.
-            bool ok = await Task.Run(() => { using (var r = new Runner()) return ctl.RemoveDataDisc(r, e); });
+            // The removal runs off the UI thread with its own runner, which a close stops, and the
+            // busy buttons stay off until it ends.
+            Runner r = removal = new Runner();
+            bool ok = await Task.Run(() => { using (r) return ctl.RemoveDataDisc(r, e); });
+            removal = null;
             ctl.EndTask();
+            if (IsDisposed) return;   // closed meanwhile
             foreach (Control c in busyDisabled) c.Enabled = true;
             if (!ok) Say(ctl.Failure ?? "The data disc could not be removed.", "Disc images", MessageBoxIcon.Warning);
             RefreshDiscs(); RefreshState();
