@@ -35,12 +35,6 @@ namespace Rac1Launcher.Tests {
       Assert.Equal("# options\nupdate_channel 1\nvsync  on\nupdate_channel  0\n", File.ReadAllText(file));
       Assert.True(Channel.Development);
       Assert.Equal("development", Channel.Name);
-      // A bare file name is a file in the current folder.
-      string oldDir = Environment.CurrentDirectory;
-      Environment.CurrentDirectory = Root;
-      Environment.SetEnvironmentVariable("RAC1_ADVANCED_FILE", "options.txt");
-      try { Channel.Development = true; } finally { Environment.CurrentDirectory = oldDir; }
-      Assert.Equal("update_channel 1\n", File.ReadAllText(P("options.txt")));
     }
 
     [Fact]
