@@ -284,7 +284,7 @@ namespace Rac1Launcher
 				if (code == 0) break;
 				// A missing build environment, on a system that cannot be changed that way (an immutable system): build the game in a container instead.
 				if (!Platform.Windows && !UsesContainer && !implicitNoSound &&
-					(code == 20 || sawContainer || (packagesCommand != null && Platform.ImmutableSystem() != null))) {
+					(code == Platform.ExitUseContainer || sawContainer || (packagesCommand != null && Platform.ImmutableSystem() != null))) {
 					implicitNoSound = true;
 					if (SetUpContainer(r)) { attempt--; continue; }
 					return false;
@@ -374,8 +374,8 @@ namespace Rac1Launcher
 				return false;
 			}
 			// The image and the packages, as the game's setup names them (`setup.py --container-info`), else these.
-			var image = "registry.fedoraproject.org/fedora-toolbox:44";
-			var packages = "cmake gcc-c++ pkgconf-pkg-config mesa-libGL-devel libX11-devel libXrandr-devel libXinerama-devel libXcursor-devel libXi-devel libXext-devel wayland-devel libxkbcommon-devel ffmpeg-free-devel glslc python3 mesa-dri-drivers mesa-vulkan-drivers pulseaudio-libs alsa-lib";
+			var image = Platform.ContainerImage;
+			var packages = Platform.ContainerPackages;
 			if (Platform.CanRunSetup(Game)) {
 				var info = new List<string>();
 				using (var q = new Runner()) {
@@ -410,7 +410,7 @@ namespace Rac1Launcher
 				q.Run(tool, tool == "toolbox" ? "list -c" : "list --no-color", Game.Dir, null, l => { existing.Add(l); }, null);
 			// The match is made on whole fields (edges, whitespace or "|"), so a container named,
 			// say, rac1-native-old is not taken for this one.
-			if (existing.Any(l => Regex.IsMatch(l, @"(^|[\s|])" + Regex.Escape("rac1-native") + @"($|[\s|])"))) {
+			if (existing.Any(l => Regex.IsMatch(l, @"(^|[\s|])" + Regex.Escape(Platform.ContainerName) + @"($|[\s|])"))) {
 				Log("The container rac1-native is there already: using it.");
 			} else {
 				// --nvidia is passed only to distrobox, and only when the NVIDIA kernel driver

@@ -421,10 +421,7 @@ namespace Rac1Launcher
             // Returns when the combo box only re-synced to the stored setting (ShowState and the
             // error path set it), so no question is asked.
             if (development == Channel.Development) return;
-            if (development && !Yes("The development channel gets the newest changes from the dev branch,"
-                    + " where they land before main and the releases: new fixes sooner, but also new bugs."
-                    + " The game's own Update Channel option changes too.\n\nSwitch to the development channel?",
-                    "Update channel"))
+            if (development && !Yes(Controller.DevelopmentWarning, "Update channel"))
             {
                 // Declining puts the box back on Stable; that raises this handler again, which
                 // then returns at the check above.
@@ -1002,7 +999,7 @@ namespace Rac1Launcher
             // Saves are not changed while the game runs.
             if (gameProc != null && !gameProc.HasExited) { Say("Close the game first.", "Saves"); return; }
             if (!Yes(string.Format("Delete slot {0} ({1}, saved {2:g})? It goes to {3}.",
-                    s.Slot, s.Region, s.Saved, "the Recycle Bin"),
+                    s.Slot, s.Region, s.Saved, Platform.TrashName),
                     "Saves", MessageBoxIcon.Warning)) return;
             try { Saves.Delete(s); } catch (Exception e) { Say("The slot could not be deleted: " + e.Message, "Saves", MessageBoxIcon.Error); }
             RefreshSaves();
