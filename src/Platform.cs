@@ -162,9 +162,7 @@ namespace Rac1Launcher {
     }
 
     public static string InstallLauncher(GameDir g, string runningExe, bool desktop) {
-      const string FILENAME = Platform.LauncherFile;
-
-      string target = g.P(FILENAME);
+      string target = g.P(LauncherFile);
       // No copy when the launcher already runs from the target, since a file can't be copied onto
       // itself.
       if (!String.Equals(Path.GetFullPath(target), Path.GetFullPath(runningExe),
