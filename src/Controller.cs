@@ -199,14 +199,14 @@ namespace Rac1Launcher
 		{
 			view.Step("Finding the latest version");
 			string label, url;
-			string[] set;
+			string[] versionLines;
 			try {
 				if (Channel.Development) {
 					var commit = GitHub.DevCommit();
 					DevCommit = commit;
 					label = "dev " + Short(commit);
 					url = GitHub.Page + "/archive/" + commit + ".zip";
-					set = new[] { "describe " + Short(commit), "commit " + commit, "branch dev" };
+					versionLines = new[] { "describe " + Short(commit), "commit " + commit, "branch dev" };
 				} else {
 					var release = Latest ?? GitHub.Latest();
 					Latest = release;
@@ -214,7 +214,7 @@ namespace Rac1Launcher
 					url = GitHub.Page + "/archive/refs/tags/" + release.Tag + ".zip";
 					// A release has no commit or branch, so these two keys are written with empty
 					// values.
-					set = new[] { "describe " + release.Tag, "commit ", "branch " };
+					versionLines = new[] { "describe " + release.Tag, "commit ", "branch " };
 				}
 			} catch (Exception ex) {
 				Fail("GitHub could not be reached (" + ex.Message + "). Check the internet connection, then try again.");
@@ -233,7 +233,7 @@ namespace Rac1Launcher
 					view.StepDetail(String.Format("Downloading the game ({0}): {1} MB", label, done >> 20));
 				}, cancel);
 				view.Step("Unpacking");
-				Install.Unpack(zip, Game.Dir, set, Log);
+				Install.Unpack(zip, Game.Dir, versionLines, Log);
 			} catch (OperationCanceledException) {
 				return false;
 			} catch (Exception ex) {
@@ -257,7 +257,7 @@ namespace Rac1Launcher
 				var sub = MovieSubtitlesArg();
 				if (sub != "") extra = (extra + " " + sub).Trim();
 			}
-			bool retriedWithPackages = false, implicitNoSound = false;
+			bool retriedWithPackages = false, triedContainer = false;
 			for (int attempt = 0; ; attempt++) {
 				// Every attempt starts from clean flags, so a retry is judged only on its own
 				// output.
@@ -283,9 +283,9 @@ namespace Rac1Launcher
 				if (r.Cancelled) return false;
 				if (code == 0) break;
 				// A missing build environment, on a system that cannot be changed that way (an immutable system): build the game in a container instead.
-				if (!Platform.Windows && !UsesContainer && !implicitNoSound &&
+				if (!Platform.Windows && !UsesContainer && !triedContainer &&
 					(code == Platform.ExitUseContainer || sawContainer || (packagesCommand != null && Platform.ImmutableSystem() != null))) {
-					implicitNoSound = true;
+					triedContainer = true;
 					if (SetUpContainer(r)) { attempt--; continue; }
 					return false;
 				}
