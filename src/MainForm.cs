@@ -310,15 +310,15 @@ namespace Rac1Launcher
                 Text = "The game's own options (graphics, controls) are in the game's Options menu. Your settings and saves"
                     + " are in " + Platform.ConfigDir + ", not in the game folder: setting the game up again never touches them." };
 
-            var page2 = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1 };
-            page2.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            page2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            page2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            page2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            page2.RowStyles.Add(new RowStyle(SizeType.AutoSize));
-            page2.Controls.Add(t, 0, 0); page2.Controls.Add(disc, 0, 1);
-            page2.Controls.Add(maint, 0, 2); page2.Controls.Add(note, 0, 3);
-            page.Controls.Add(page2);
+            var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1 };
+            layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            layout.Controls.Add(t, 0, 0); layout.Controls.Add(disc, 0, 1);
+            layout.Controls.Add(maint, 0, 2); layout.Controls.Add(note, 0, 3);
+            page.Controls.Add(layout);
             return page;
         }
 
@@ -1014,14 +1014,14 @@ namespace Rac1Launcher
                 ShowNewFolderButton = true })
             {
                 if (d.ShowDialog(this) != DialogResult.OK) return;
-                string overCorner;
-                string chosen = Controller.GameFolderFor(d.SelectedPath, out overCorner);
-                // overCorner is set when the chosen folder is not empty; a "no" keeps the old
+                string subfolder;
+                string chosen = Controller.GameFolderFor(d.SelectedPath, out subfolder);
+                // subfolder is set when the chosen folder is not empty; a "no" keeps the old
                 // folder.
-                if (overCorner != null)
+                if (subfolder != null)
                 {
-                    if (!Yes("This folder is not empty. Install into a new folder inside it?\n" + overCorner, "Game folder")) return;
-                    chosen = overCorner;
+                    if (!Yes("This folder is not empty. Install into a new folder inside it?\n" + subfolder, "Game folder")) return;
+                    chosen = subfolder;
                 }
                 // Only a warning: the folder is used anyway.
                 if (!GameDir.Plain(chosen))
